@@ -21,15 +21,19 @@ namespace CydaRo
         public volatile bool Cancelled;
         private HttpWebRequest current;
         private readonly string baseUrl;
+        private readonly string publicKey;
         private readonly string tempRoot;
+        private static readonly object logLock = new object();
 
         private const string UserAgent = "LorsaLor-Setup/1";
         private const long MaxSetup = 314572800L;
-        private const string MinimumVersion = "0.0.53";
+        private const string MinimumVersion = BootConfig.MinVersion;
 
         public Installer()
         {
-            baseUrl = "https://downloads.example/user/";
+            // 이 PC 의 시험 서버와 그 키를 가리킬 때만 환경 변수를 쓴다.
+            baseUrl = Environment.GetEnvironmentVariable("LORSALOR_SETUP_BASE_URL") ?? BootConfig.BaseUrl;
+            publicKey = Environment.GetEnvironmentVariable("LORSALOR_SETUP_PUBLIC_KEY") ?? BootConfig.PublicKey;
             tempRoot = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "LorsaLor-Setup");
         }
 
@@ -40,8 +44,19 @@ namespace CydaRo
                 Status(text, percent);
         }
 
+        // 임시 폴더의 LorsaLor-Setup.log 에 한 줄 덧붙인다. 쓰지 못해도 설치는 멈추지 않는다.
         public static void Log(string line)
         {
+            try
+            {
+                lock (logLock)
+                    System.IO.File.AppendAllText(
+                        System.IO.Path.Combine(System.IO.Path.GetTempPath(), "LorsaLor-Setup.log"),
+                        DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)
+                        + " " + line + Environment.NewLine);
+            }
+            catch (System.IO.IOException) { }
+            catch (UnauthorizedAccessException) { }
         }
 
         private static int Delay(int ms)
@@ -198,7 +213,7 @@ namespace CydaRo
             return v as string;
         }
 
-        private static Manifest Parse(string body)
+        private Manifest Parse(string body)
         {
             System.Collections.Generic.Dictionary<string, object> d;
             try
@@ -267,7 +282,7 @@ namespace CydaRo
             string signed = "lorsalor-update-v1\nuser\n" + version + "\n" + setup + "\n"
                 + sha + "\n" + size.ToString(CultureInfo.InvariantCulture) + "\n" + min;
             if (sigBytes == null || !Ed25519.Verify(
-                    Convert.FromBase64String("shaNZ4MGFN3vJujjVZ091nBavhF3//pGRs+rNurEaK0="),
+                    Convert.FromBase64String(publicKey),
                     Encoding.UTF8.GetBytes(signed), sigBytes))
                 throw new BootFailure("signature",
                     "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
@@ -534,7 +549,7 @@ namespace CydaRo
                             ? "서명 없음"
                             : "서명이 유효하지 않음(0x" + hr.ToString("X8", CultureInfo.InvariantCulture) + ")");
                 // 서명만 유효하다고 다 같은 게 아니다. 정해진 게시자와 나라만 통과시킨다.
-                if (signer[0] != "예시게시자" || signer[1] != "KR")
+                if (signer[0] != BootConfig.Publisher || signer[1] != BootConfig.PublisherCountry)
                     throw new BootFailure("publisher",
                         "받은 설치 파일의 서명을 확인하지 못해 설치하지 않았습니다. 잠시 뒤 다시 실행하세요.",
                         "게시자가 다름: " + signer[0]);
