@@ -14,11 +14,11 @@ namespace CydaRo
             return Path.Combine(Env.ServeDir, "user", "LorsaLor-Setup-1.2.3.exe");
         }
 
-        private static string Verify(string file)
+        private static int Verify(string file)
         {
             string copy = Path.Combine(Path.GetTempPath(), "LorsaLor-Setup-1.2.3.exe");
             File.Copy(file, copy, true);
-            return new Installer().VerifyAndRun(Env.ManifestOf(File.ReadAllBytes(copy)), copy).ToString();
+            return new Installer().VerifyAndRun(Env.ManifestOf(File.ReadAllBytes(copy)), copy);
         }
 
         [Fact]
@@ -26,7 +26,7 @@ namespace CydaRo
         {
             Env.Serve("1.2.3");
             Env.Uninstall();
-            Assert.Equal("0", Verify(Signed()));
+            Assert.Equal(0, Verify(Signed()));
             Assert.Equal("1.2.3", Installer.InstalledVersion());
             Env.Uninstall();
         }
