@@ -186,7 +186,7 @@ namespace CydaRo
     [STAThread]
     private static int Main()
     {
-      try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; }
+      try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
       catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
