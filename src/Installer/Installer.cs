@@ -59,11 +59,6 @@ namespace CydaRo
             catch (UnauthorizedAccessException) { }
         }
 
-        private static int Delay(int ms)
-        {
-            return ms;
-        }
-
         public void Abort()
         {
             Cancelled = true;
@@ -164,7 +159,7 @@ namespace CydaRo
                         || (hr != null && (int)hr.StatusCode >= 500);
                     if (!transient || attempt >= 3)
                         throw FromWeb(w, "설치 정보");
-                    System.Threading.Thread.Sleep(Delay(1500 * attempt));
+                    System.Threading.Thread.Sleep(1500 * attempt);
                 }
                 catch (DecoderFallbackException)
                 {
@@ -179,7 +174,7 @@ namespace CydaRo
                         throw new BootFailure("network",
                             "인터넷 연결을 확인하세요. 연결된 뒤 「다시 시도」를 누르세요.",
                             "설치 정보: " + x.Message);
-                    System.Threading.Thread.Sleep(Delay(1500 * attempt));
+                    System.Threading.Thread.Sleep(1500 * attempt);
                 }
             }
 
@@ -382,7 +377,7 @@ namespace CydaRo
                             + " " + w.Status);
                         Say("연결이 끊겨 이어서 받습니다("
                             + attempt.ToString(CultureInfo.InvariantCulture) + "번째 다시 시도)", -1);
-                        System.Threading.Thread.Sleep(Delay(2000 * attempt));
+                        System.Threading.Thread.Sleep(2000 * attempt);
                     }
                     catch (System.IO.IOException x)
                     {
@@ -392,7 +387,7 @@ namespace CydaRo
                                 "인터넷 연결을 확인하세요. 연결된 뒤 「다시 시도」를 누르세요.",
                                 "설치 파일: " + x.Message);
                         Log("retry " + attempt.ToString(CultureInfo.InvariantCulture) + " io");
-                        System.Threading.Thread.Sleep(Delay(2000 * attempt));
+                        System.Threading.Thread.Sleep(2000 * attempt);
                     }
                 }
 
