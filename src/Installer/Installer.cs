@@ -102,16 +102,16 @@ namespace CydaRo
                 HttpWebResponse r = e.Response as HttpWebResponse;
                 int code = r != null ? (int)r.StatusCode : 0;
                 return new BootFailure("server",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     what + " 응답 " + code.ToString(CultureInfo.InvariantCulture));
             }
             if (e.Status == WebExceptionStatus.TrustFailure
                 || e.Status == WebExceptionStatus.SecureChannelFailure)
                 return new BootFailure("server",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     what + ": 보안 연결(인증서)을 확인하지 못함");
             return new BootFailure("network",
-                "인터넷 연결을 확인하세요. 연결된 뒤 「다시 시도」를 누르세요.",
+                Texts.Network,
                 what + ": " + e.Status);
         }
 
@@ -131,7 +131,7 @@ namespace CydaRo
                     {
                         if (resp.StatusCode != HttpStatusCode.OK)
                             throw new BootFailure("server",
-                                "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                                Texts.Server,
                                 "설치 정보 응답 " + ((int)resp.StatusCode).ToString(CultureInfo.InvariantCulture));
                         using (var stream = resp.GetResponseStream())
                         using (var ms = new System.IO.MemoryStream())
@@ -143,7 +143,7 @@ namespace CydaRo
                                 ms.Write(buf, 0, n);
                                 if (ms.Length > 64 * 1024)
                                     throw new BootFailure("server",
-                                        "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                                        Texts.Server,
                                         "설치 정보가 너무 큼");
                             }
                             body = new UTF8Encoding(false, true).GetString(ms.ToArray());
@@ -164,7 +164,7 @@ namespace CydaRo
                 catch (DecoderFallbackException)
                 {
                     throw new BootFailure("server",
-                        "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                        Texts.Server,
                         "설치 정보 글자 모양이 올바르지 않음");
                 }
                 catch (System.IO.IOException x)
@@ -172,7 +172,7 @@ namespace CydaRo
                     CheckCancel();
                     if (attempt >= 3)
                         throw new BootFailure("network",
-                            "인터넷 연결을 확인하세요. 연결된 뒤 「다시 시도」를 누르세요.",
+                            Texts.Network,
                             "설치 정보: " + x.Message);
                     System.Threading.Thread.Sleep(1500 * attempt);
                 }
@@ -184,7 +184,7 @@ namespace CydaRo
             // 이 파일이 받아들이는 가장 낮은 버전보다 옛날이면 설치하지 않는다.
             if (Versions.Compare(m.Version, MinimumVersion) < 0)
                 throw new BootFailure("floor",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     "설치 정보의 버전(" + m.Version + ")이 이 설치기가 받는 가장 낮은 버전("
                     + MinimumVersion + ")보다 낮음");
             // 서버에 버전이 낮은 설치 정보가 놓이거나 지연 공격으로 옛 설치 정보가 도착해도, 설치된 버전보다 옛날로는 바꾸지 않는다.
@@ -226,7 +226,7 @@ namespace CydaRo
             }
             if (d == null)
                 throw new BootFailure("server",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     "설치 정보 모양이 올바르지 않음");
 
             string edition = Str(d, "edition");
@@ -253,7 +253,7 @@ namespace CydaRo
                 || sha == null || sha.Length > 200 || !B64Re.IsMatch(sha)
                 || size <= 0 || size > MaxSetup)
                 throw new BootFailure("server",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     "설치 정보 모양이 올바르지 않음");
 
             byte[] hash;
@@ -261,7 +261,7 @@ namespace CydaRo
             catch (FormatException) { hash = null; }
             if (hash == null || hash.Length != 64)
                 throw new BootFailure("server",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     "설치 정보의 해시 모양이 올바르지 않음");
 
             // 서명: currentKeySignature 를 우선하고, 없을 때만 signature 를 쓴다.
@@ -280,7 +280,7 @@ namespace CydaRo
                     Convert.FromBase64String(publicKey),
                     Encoding.UTF8.GetBytes(signed), sigBytes))
                 throw new BootFailure("signature",
-                    "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                    Texts.Server,
                     "설치 정보의 서명이 맞지 않음");
 
             return new Manifest
@@ -339,13 +339,13 @@ namespace CydaRo
             catch (System.IO.IOException e)
             {
                 throw new BootFailure("save",
-                    "설치 파일을 저장하지 못했습니다. 저장 공간을 확인하거나, 보안 프로그램이 막았는지 확인하세요.",
+                    Texts.Save,
                     e.Message);
             }
             catch (UnauthorizedAccessException e)
             {
                 throw new BootFailure("save",
-                    "설치 파일을 저장하지 못했습니다. 저장 공간을 확인하거나, 보안 프로그램이 막았는지 확인하세요.",
+                    Texts.Save,
                     e.Message);
             }
 
@@ -384,7 +384,7 @@ namespace CydaRo
                         CheckCancel();
                         if (attempt >= 5)
                             throw new BootFailure("network",
-                                "인터넷 연결을 확인하세요. 연결된 뒤 「다시 시도」를 누르세요.",
+                                Texts.Network,
                                 "설치 파일: " + x.Message);
                         Log("retry " + attempt.ToString(CultureInfo.InvariantCulture) + " io");
                         System.Threading.Thread.Sleep(2000 * attempt);
@@ -404,10 +404,10 @@ namespace CydaRo
                 Log("damaged round " + round.ToString(CultureInfo.InvariantCulture));
                 TryDelete(part);
                 if (round == 1)
-                    Say("설치 파일이 손상되어 다시 받습니다.", -1);
+                    Say(Texts.Damaged, -1);
             }
             throw new BootFailure("hash",
-                "설치 파일이 계속 손상된 채로 받아집니다. 잠시 뒤 다시 실행하세요.",
+                Texts.DamagedAgain,
                 "받은 설치 파일이 서명된 설치 정보와 다름");
         }
 
@@ -445,7 +445,7 @@ namespace CydaRo
                 {
                     if (resp.StatusCode != HttpStatusCode.OK)
                         throw new BootFailure("server",
-                            "지금 서버에서 설치 파일을 받을 수 없습니다. 잠시 뒤 다시 실행하세요.",
+                            Texts.Server,
                             "설치 파일 응답 "
                             + ((int)resp.StatusCode).ToString(CultureInfo.InvariantCulture));
                     have = 0;
@@ -456,7 +456,7 @@ namespace CydaRo
                 {
                     TryDelete(part);
                     throw new BootFailure("hash",
-                        "설치 파일이 계속 손상된 채로 받아집니다. 잠시 뒤 다시 실행하세요.",
+                        Texts.DamagedAgain,
                         "설치 파일 크기가 설치 정보와 다름");
                 }
 
@@ -474,7 +474,7 @@ namespace CydaRo
                         got += n;
                         if (got > m.Size)
                             throw new BootFailure("hash",
-                                "설치 파일이 계속 손상된 채로 받아집니다. 잠시 뒤 다시 실행하세요.",
+                                Texts.DamagedAgain,
                                 "설치 파일이 설치 정보보다 큼");
                         file.Write(buf, 0, n);
                         int pct = (int)(got * 100 / m.Size);
@@ -529,7 +529,7 @@ namespace CydaRo
                     fs.Dispose();
                     TryDelete(file);
                     throw new BootFailure("hash",
-                        "설치 파일이 계속 손상된 채로 받아집니다. 잠시 뒤 다시 실행하세요.",
+                        Texts.DamagedAgain,
                         "받은 설치 파일이 서명된 설치 정보와 다름");
                 }
 
@@ -539,14 +539,14 @@ namespace CydaRo
                     + " " + (signer != null ? signer[0] + " / " + signer[1] : "(none)"));
                 if (hr != 0 || signer == null)
                     throw new BootFailure("authenticode",
-                        "받은 설치 파일의 서명을 확인하지 못해 설치하지 않았습니다. 잠시 뒤 다시 실행하세요.",
+                        Texts.NotTrusted,
                         signer == null
                             ? "서명 없음"
                             : "서명이 유효하지 않음(0x" + hr.ToString("X8", CultureInfo.InvariantCulture) + ")");
                 // 서명만 유효하다고 다 같은 게 아니다. 정해진 게시자와 나라만 통과시킨다.
                 if (signer[0] != BootConfig.Publisher || signer[1] != BootConfig.PublisherCountry)
                     throw new BootFailure("publisher",
-                        "받은 설치 파일의 서명을 확인하지 못해 설치하지 않았습니다. 잠시 뒤 다시 실행하세요.",
+                        Texts.NotTrusted,
                         "게시자가 다름: " + signer[0]);
 
                 CheckCancel();
@@ -565,12 +565,12 @@ namespace CydaRo
             catch (System.ComponentModel.Win32Exception e)
             {
                 throw new BootFailure("launch",
-                    "설치 파일을 실행하지 못했습니다. 보안 프로그램이 막았을 수 있습니다.",
+                    Texts.Launch,
                     e.Message);
             }
             if (p == null)
                 throw new BootFailure("launch",
-                    "설치 파일을 실행하지 못했습니다. 보안 프로그램이 막았을 수 있습니다.", "");
+                    Texts.Launch, "");
             int code;
             using (p)
             {
